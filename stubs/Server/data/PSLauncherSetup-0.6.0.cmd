@@ -1,0 +1,3 @@
+@echo off
+echo Installation du nouveau lanceur (serveur de remplacement) : rien a installer.
+pause
