@@ -36,7 +36,7 @@ public class InstallAndLaunchTests
         Assert.False(Directory.Exists(folder));
     }
 
-    [Fact]
+    [Fact, System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
     public async Task Launch_starts_the_program_in_its_own_folder()
     {
         using var dir = new TempDir();
