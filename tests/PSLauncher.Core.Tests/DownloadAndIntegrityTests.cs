@@ -62,17 +62,29 @@ public class DownloadAndIntegrityTests
         Assert.Equal(Payload.Length, progress.Reports[^1].TotalBytes);
     }
 
+    /// <summary>Gives its bytes, then waits until the read is cancelled, like a stalled connection.</summary>
+    private sealed class StallingStream(byte[] head) : MemoryStream(head)
+    {
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct)
+        {
+            var n = await base.ReadAsync(buffer, ct);
+            if (n == 0) await Task.Delay(Timeout.Infinite, ct);
+            return n;
+        }
+    }
+
     [Fact]
-    public async Task Cancelled_download_stops_and_keeps_the_partial_file()
+    public async Task Cancelled_download_stops_and_keeps_what_arrived_for_a_resume()
     {
         using var dir = new TempDir();
         var path = dir.File("1.0.0.zip.part");
-        using var cts = new CancellationTokenSource();
-        var progress = new Progress<DownloadProgress>(_ => { });
-        var manager = new DownloadManager(new HttpClient(Server(true)), Log.For<DownloadManager>());
-        cts.Cancel();
+        using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+        var http = new HttpClient(new FakeHandler(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(new StallingStream(Payload[..50_000])) }));
 
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => manager.DownloadAsync("http://server/x.zip", path, progress, cts.Token));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            new DownloadManager(http, Log.For<DownloadManager>()).DownloadAsync("http://server/x.zip", path, null, cts.Token));
+
+        Assert.Equal(Payload[..50_000], File.ReadAllBytes(path));
     }
 
     [Fact]

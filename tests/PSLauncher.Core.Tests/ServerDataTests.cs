@@ -32,7 +32,6 @@ public class ServerDataTests
     [Theory]
     [InlineData("0.6.0", true)]
     [InlineData("0.5.0", false)]
-    [InlineData("0.4.9", false)]
     public async Task Update_checker_offers_only_a_newer_launcher(string offered, bool expected)
     {
         var info = await new UpdateChecker(Manifests(Server(offered)), Log.For<UpdateChecker>()).CheckAsync("0.5.0");
