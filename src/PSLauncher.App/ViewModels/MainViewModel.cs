@@ -227,11 +227,8 @@ public sealed partial class MainViewModel : ObservableObject
 
     private async Task ShowReleaseNotesAsync(VersionRowViewModel row)
     {
-        if (row.Remote?.ReleaseNotesUrl is not { } url)
-        {
-            _toasts.ShowInfo("Notes de version", $"Aucune note pour la version {row.Version}.");
-            return;
-        }
+        // The row's Notes button is disabled when there is no notes URL.
+        if (row.Remote?.ReleaseNotesUrl is not { } url) return;
         try
         {
             var markdown = await _manifests.GetReleaseNotesAsync(url);

@@ -18,7 +18,6 @@ public interface IInstallationRegistry
 public sealed class InstallationRegistry : IInstallationRegistry
 {
     private const string MarkerName = ".pslauncher-install.json";
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly ILogger<InstallationRegistry> _logger;
     private readonly Func<string> _installRoot;
 
@@ -39,7 +38,7 @@ public sealed class InstallationRegistry : IInstallationRegistry
             if (!File.Exists(marker)) continue;
             try
             {
-                if (JsonSerializer.Deserialize<InstalledVersion>(File.ReadAllText(marker), Json) is { } v)
+                if (JsonSerializer.Deserialize<InstalledVersion>(File.ReadAllText(marker), JsonSerializerOptions.Web) is { } v)
                     result.Add(v);
             }
             catch (Exception ex) when (ex is IOException or JsonException)
@@ -64,7 +63,7 @@ public sealed class InstallationRegistry : IInstallationRegistry
             FolderPath = folderPath,
             SizeBytes = files.Sum(f => new FileInfo(f).Length),
         };
-        File.WriteAllText(Path.Combine(folderPath, MarkerName), JsonSerializer.Serialize(installed, Json));
+        File.WriteAllText(Path.Combine(folderPath, MarkerName), JsonSerializer.Serialize(installed, JsonSerializerOptions.Web));
         _logger.LogInformation("Recorded {Version} at {Folder}", version, folderPath);
         return installed;
     }

@@ -3,7 +3,6 @@
  * answer and the machine id in the config between runs.
  */
 using System.Net.Http.Json;
-using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using PSLauncher.Core.Configuration;
 using PSLauncher.Models;
@@ -21,7 +20,6 @@ public interface ILicenseService
 
 public sealed class LicenseService : ILicenseService
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly HttpClient _http;
     private readonly Func<string> _baseUrl;
     private readonly IConfigStore _store;
@@ -40,11 +38,11 @@ public sealed class LicenseService : ILicenseService
     public async Task<LicenseValidationResponse> ValidateAsync(string key)
     {
         var url = _baseUrl().TrimEnd('/') + "/api/license/validate";
-        using var response = await _http.PostAsJsonAsync(url, new { key, machineId = GetMachineId() }, Json);
+        using var response = await _http.PostAsJsonAsync(url, new { key, machineId = GetMachineId() });
         // A refusal may come with an error status and still carry the answer as JSON.
         if (response.Content.Headers.ContentType?.MediaType != "application/json")
             response.EnsureSuccessStatusCode();
-        var answer = await response.Content.ReadFromJsonAsync<LicenseValidationResponse>(Json)
+        var answer = await response.Content.ReadFromJsonAsync<LicenseValidationResponse>()
                      ?? throw new InvalidDataException("Empty licence answer");
         _logger.LogInformation("Licence validation: {Status}", answer.Status);
         return answer;

@@ -4,7 +4,6 @@
  * address current at the time of the request.
  */
 using System.Net.Http.Json;
-using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using PSLauncher.Models;
 
@@ -19,7 +18,6 @@ public interface IManifestService
 
 public sealed class ManifestService : IManifestService
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly HttpClient _http;
     private readonly Func<string> _baseUrl;
     private readonly ILogger<ManifestService> _logger;
@@ -33,7 +31,7 @@ public sealed class ManifestService : IManifestService
 
     public async Task<IReadOnlyList<VersionManifest>> GetVersionsAsync(CancellationToken ct = default)
     {
-        var versions = await _http.GetFromJsonAsync<List<VersionManifest>>(Resolve("/api/versions"), Json, ct) ?? [];
+        var versions = await _http.GetFromJsonAsync<List<VersionManifest>>(Resolve("/api/versions"), ct) ?? [];
         foreach (var v in versions)
         {
             v.Download.Url = Resolve(v.Download.Url);
@@ -45,7 +43,7 @@ public sealed class ManifestService : IManifestService
 
     public async Task<LauncherInfo?> GetLauncherInfoAsync(CancellationToken ct = default)
     {
-        var info = await _http.GetFromJsonAsync<LauncherInfo>(Resolve("/api/launcher"), Json, ct);
+        var info = await _http.GetFromJsonAsync<LauncherInfo>(Resolve("/api/launcher"), ct);
         if (info is not null) info.Download.Url = Resolve(info.Download.Url);
         return info;
     }
