@@ -143,10 +143,13 @@ public sealed partial class SettingsViewModel : ObservableObject
             // Trailing slashes are trimmed, so a base ending in one or more slashes still yields a
             // single slash before health.
             var url = ServerBaseUrl.TrimEnd('/') + "/health";
-            using var resp = await _http.GetAsync(url);
+            // The shared client has no timeout (for large downloads), so the test sets its own:
+            // a server that accepts the connection but never answers ends as an error.
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            using var resp = await _http.GetAsync(url, cts.Token);
             if (resp.IsSuccessStatusCode)
             {
-                var body = await resp.Content.ReadAsStringAsync();
+                var body = await resp.Content.ReadAsStringAsync(cts.Token);
                 // At most the first 80 characters of the body are shown; an empty body leaves
                 // nothing after the dash.
                 ConnectionStatus = $"✓ OK ({(int)resp.StatusCode}) — {body[..Math.Min(80, body.Length)]}";
