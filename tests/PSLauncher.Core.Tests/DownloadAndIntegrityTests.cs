@@ -62,13 +62,13 @@ public class DownloadAndIntegrityTests
         Assert.Equal(Payload.Length, progress.Reports[^1].TotalBytes);
     }
 
-    /// <summary>Gives its bytes, then waits until the read is cancelled, like a stalled connection.</summary>
-    private sealed class StallingStream(byte[] head) : MemoryStream(head)
+    /// <summary>Gives its bytes, then stalls like a dead connection, and the user cancels.</summary>
+    private sealed class StallingStream(byte[] head, CancellationTokenSource user) : MemoryStream(head)
     {
         public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct)
         {
             var n = await base.ReadAsync(buffer, ct);
-            if (n == 0) await Task.Delay(Timeout.Infinite, ct);
+            if (n == 0) { user.Cancel(); await Task.Delay(Timeout.Infinite, ct); }
             return n;
         }
     }
@@ -78,8 +78,8 @@ public class DownloadAndIntegrityTests
     {
         using var dir = new TempDir();
         var path = dir.File("1.0.0.zip.part");
-        using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
-        var http = new HttpClient(new FakeHandler(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(new StallingStream(Payload[..50_000])) }));
+        using var cts = new CancellationTokenSource();
+        var http = new HttpClient(new FakeHandler(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(new StallingStream(Payload[..50_000], cts)) }));
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
             new DownloadManager(http, Log.For<DownloadManager>()).DownloadAsync("http://server/x.zip", path, null, cts.Token));
