@@ -139,11 +139,11 @@ public sealed partial class VersionRowViewModel : ObservableObject
 
     /// <summary>
     /// DateTime.MinValue means no date and shows a dash; otherwise the value is converted to local
-    /// time and shown as day/month/year. The pattern match only captures the converted value.
+    /// time and shown as day/month/year.
     /// </summary>
     public string PrimaryDate =>
-        ReleasedAt > DateTime.MinValue && ReleasedAt.ToLocalTime() is var local
-            ? local.ToString("dd/MM/yyyy")
+        ReleasedAt > DateTime.MinValue
+            ? ReleasedAt.ToLocalTime().ToString("dd/MM/yyyy")
             : "—";
 
     public string SizeDisplay => FormatSize(SizeBytes);
